@@ -526,9 +526,9 @@ public sealed partial class PooTubeShortsMod : MelonLoader.MelonMod
 
     private void ClearTextureToBlack()
     {
-        // Only the alpha bytes are written, so RGB keeps whatever the buffer already holds. On the
-        // first call the buffer is all zero, which gives black. After a capture, this call alone
-        // does not blank the picture.
+        // The whole buffer is zeroed before the alpha is set, so a reset after a capture leaves
+        // opaque black and not the last frame.
+        Array.Clear(_texturePixels, 0, _texturePixels.Length);
         for (var index = 3; index < _texturePixels.Length; index += 4)
         {
             _texturePixels[index] = 255;
