@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Text;
 using MelonLoader;
 using UnityEngine;
 
@@ -92,9 +93,11 @@ public sealed class Game : IDisposable
     public void OpenBrowsers()
     {
         var chrome = StartBrowser("chrome");
-        OpenWindow(chrome, false, "Hidden - chrome", "Chrome_WidgetWin_0", IntPtr.Zero, ChromeColours);
+        OpenWindow(chrome, false, "Hidden - chrome", "Chrome_WidgetWin_0", IntPtr.Zero,
+            0xFF101010, 0xFF202020, 0xFF303030, 0xFF404040);
         Chrome = OpenWindow(chrome, true, "Shorts - chrome", "Chrome_WidgetWin_1", IntPtr.Zero, ChromeColours);
-        ChromeRenderWidget = OpenWindow(chrome, true, "", "Chrome_RenderWidgetHostHWND", Chrome, ChromeColours);
+        ChromeRenderWidget = OpenWindow(chrome, true, "", "Chrome_RenderWidgetHostHWND", Chrome,
+            0xFF404040, 0xFF004080, 0xFF408000, 0xFF800040);
         Firefox = OpenWindow(StartBrowser("firefox"), true, "Reels - firefox", "MozillaWindowClass",
             IntPtr.Zero, FirefoxColours);
     }
@@ -214,7 +217,7 @@ public sealed class Game : IDisposable
 
     public string Show()
     {
-        var text = new System.Text.StringBuilder();
+        var text = new StringBuilder();
         text.AppendLine("menu: " + string.Join(" | ", GUILayout.drawn));
         foreach (var renderer in Resources.FindObjectsOfTypeAll<Renderer>())
         {
@@ -234,7 +237,7 @@ public sealed class Game : IDisposable
     {
         var pixels = LiveView();
         using var file = File.Create(path);
-        file.Write(System.Text.Encoding.ASCII.GetBytes("P6\n256 256\n255\n"));
+        file.Write(Encoding.ASCII.GetBytes("P6\n256 256\n255\n"));
         for (var index = 0; index < pixels.Length; index += 4)
         {
             file.Write(pixels, index, 3);
