@@ -56,18 +56,9 @@ public sealed class MelonInfoAttribute : Attribute
     public MelonInfoAttribute(Type type, string name, string version, string author)
     {
         Type = type;
-        Name = name;
-        Version = version;
-        Author = author;
     }
 
     public Type Type { get; }
-
-    public string Name { get; }
-
-    public string Version { get; }
-
-    public string Author { get; }
 }
 
 /// <summary>
@@ -78,11 +69,5 @@ public sealed class MelonGameAttribute : Attribute
 {
     public MelonGameAttribute(string developer = null, string name = null)
     {
-        Developer = developer;
-        Name = name;
     }
-
-    public string Developer { get; }
-
-    public string Name { get; }
 }

@@ -60,14 +60,8 @@ public sealed class Texture2D : Texture
 
     public Texture2D(int width, int height, TextureFormat format, bool mipChain)
     {
-        this.width = width;
-        this.height = height;
         _data = new byte[width * height * 4];
     }
-
-    public int width { get; }
-
-    public int height { get; }
 
     public void LoadRawTextureData(byte[] data)
     {
@@ -119,10 +113,7 @@ public sealed class Material : Object
 
     public Material(Shader shader)
     {
-        this.shader = shader;
     }
-
-    public Shader shader { get; }
 
     public Texture mainTexture { get; set; }
 
