@@ -518,10 +518,8 @@ public sealed partial class PooTubeShortsMod : MelonLoader.MelonMod
 
     private bool ContainsTargetName(string value)
     {
-#pragma warning disable CA1310
         return !string.IsNullOrEmpty(value) && value.IndexOf(
             _targetTextureName, StringComparison.OrdinalIgnoreCase) >= 0;
-#pragma warning restore CA1310
     }
 
     private void ClearTextureToBlack()
