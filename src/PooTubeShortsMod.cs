@@ -163,7 +163,7 @@ public sealed partial class PooTubeShortsMod : MelonLoader.MelonMod
         else if (_awaitingScrollBind && inputEvent.type == EventType.MouseDown)
         {
             // Mouse buttons map onto KeyCode.Mouse0 and up, so button 1 becomes Mouse1.
-            _scrollBind = (KeyCode)((int)KeyCode.Mouse0 + inputEvent.button);
+            _scrollBind = KeyCode.Mouse0 + inputEvent.button;
             _scrollUsesMouseWheel = false;
             _awaitingScrollBind = false;
             inputEvent.Use();
